@@ -17,9 +17,10 @@ namespace UpdaterCore
     public static class PatchCompression
     {
         /// <summary>
-        /// Lowercase hex SHA-256 that the extracted tool must match.
+        /// Lowercase hex SHA-256 that the extracted tool must match; it pins the stand-in
+        /// stubs/7zr/7zr.exe that the project files embed.
         /// </summary>
-        private const string ToolSha256 = "ad4c82fadcbdf93c03b4fc440f300509c7d60c5c2f4d183e35d9d70d6957037d";
+        private const string ToolSha256 = "ba6b28709009965fdd6d24eb0f8e9c7710a75f311c06e2d7d58f57a31dc1867f";
         private static readonly object ToolGate = new object();
         private static string toolPath;
         private static string toolDirectory;
