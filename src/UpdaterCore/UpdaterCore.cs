@@ -168,9 +168,10 @@ namespace UpdaterCore
         {
             Validate(manifest);
             // Walks up to the nearest existing ancestor and checks it for links before
-            // CreateDirectory can create folders through a junction.
+            // CreateDirectory can create folders through a junction. With no existing ancestor it
+            // throws.
             string full=Path.GetFullPath(outputPath),parent=Path.GetDirectoryName(full); string existing=parent;
-            while(!Directory.Exists(existing))existing=Path.GetDirectoryName(existing); RejectReparseAncestors(existing);
+            while(!Directory.Exists(existing)){existing=Path.GetDirectoryName(existing); if(String.IsNullOrEmpty(existing))throw new DirectoryNotFoundException("Папка для манифеста не найдена: "+full);} RejectReparseAncestors(existing);
             // The check is repeated after creation to cover folders that were just made.
             Directory.CreateDirectory(parent); RejectReparseAncestors(parent); if(File.Exists(full)&&(File.GetAttributes(full)&FileAttributes.ReparsePoint)!=0)throw Invalid("Манифест не может быть ссылкой.");
             // The temp file sits beside the target so Replace and Move stay on one volume. Its

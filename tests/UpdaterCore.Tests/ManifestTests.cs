@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace UpdaterCore.Tests {
@@ -27,6 +28,14 @@ namespace UpdaterCore.Tests {
         // The manifest now lying in the patch folder is not taken into the next build.
         Assert.Equal(2, ManifestBuilder.Build(patch.Path, "fires", "1.1", "Game.exe", CancellationToken.None, null).Files.Count);
       }
+    }
+
+    [Fact]
+    public async Task WritingToAPathWithNoFolderAboveFailsInsteadOfHanging() {
+      string root = Path.GetPathRoot(Path.GetTempPath());
+      Task write = Task.Run(() => ManifestCodec.Write(root, Valid(false)));
+      Assert.Same(write, await Task.WhenAny(write, Task.Delay(5000)));
+      await Assert.ThrowsAsync<DirectoryNotFoundException>(() => write);
     }
 
     [Theory]
