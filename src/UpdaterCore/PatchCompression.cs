@@ -70,7 +70,7 @@ namespace UpdaterCore
             string expectedSha256, CancellationToken token, Action<long> onBytes)
         {
             // Allows 0 through 50 × 1024³ bytes, checked before any output file is created.
-            if (expectedSize < 0 || expectedSize > 53687091200L) { throw new InvalidDataException("Недопустимый размер распакованного файла."); }
+            if (expectedSize < 0 || expectedSize > ManifestCodec.MaximumFileBytes) { throw new InvalidDataException("Недопустимый размер распакованного файла."); }
             if (String.IsNullOrEmpty(expectedSha256) || expectedSha256.Length != 64) { throw new InvalidDataException("Не указан SHA-256 распакованного файла."); }
             token.ThrowIfCancellationRequested();
             archivePath = Path.GetFullPath(archivePath);
