@@ -296,7 +296,7 @@ namespace UpdaterCore
                 cancel.ThrowIfCancellationRequested(); string current=pending.Pop();
                 // Each popped directory is checked again, since it may have become a link after it
                 // was queued.
-                var rootAttr=File.GetAttributes(current); if((rootAttr&FileAttributes.ReparsePoint)!=0)throw new InvalidDataException("Ссылка в папке патча: "+current);
+                if((File.GetAttributes(current)&FileAttributes.ReparsePoint)!=0)throw new InvalidDataException("Ссылка в папке патча: "+current);
                 foreach(string path in Directory.EnumerateFileSystemEntries(current))
                 {
                     cancel.ThrowIfCancellationRequested();
