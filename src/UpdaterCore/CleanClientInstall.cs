@@ -111,13 +111,13 @@ namespace UpdaterCore
             if ((attributes & FileAttributes.Directory) != 0) { throw InvalidMarker(); }
             using (FileStream stream = new FileStream(marker, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
-                byte[] stored = Encoding.UTF8.GetBytes(ExpectedMarker(root));
+                byte[] expected = Encoding.UTF8.GetBytes(ExpectedMarker(root));
                 // Requires an exact length and a byte-for-byte match, so extra trailing data is
                 // rejected.
-                if (stream.Length != stored.Length) { throw InvalidMarker(); }
-                for (int i = 0; i < stored.Length; i++)
+                if (stream.Length != expected.Length) { throw InvalidMarker(); }
+                for (int i = 0; i < expected.Length; i++)
                 {
-                    if (stream.ReadByte() != stored[i]) { throw InvalidMarker(); }
+                    if (stream.ReadByte() != expected[i]) { throw InvalidMarker(); }
                 }
             }
             return true;

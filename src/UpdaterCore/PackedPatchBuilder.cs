@@ -44,11 +44,11 @@ namespace UpdaterCore
             string payload = Path.Combine(outputDirectory, "payload");
             SafeCreateDirectory(payload);
 
-            string lock_ = Path.Combine(outputDirectory, ".patchbuilder.lock");
-            RejectLink(lock_);
+            string lockPath = Path.Combine(outputDirectory, ".patchbuilder.lock");
+            RejectLink(lockPath);
             // FileShare.None makes a second builder on the same output folder fail here.
             // DeleteOnClose removes the lock when the using block ends.
-            using (var exclusive = new FileStream(lock_, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None, 4096, FileOptions.DeleteOnClose))
+            using (var exclusive = new FileStream(lockPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None, 4096, FileOptions.DeleteOnClose))
             {
                 string work = Path.Combine(outputDirectory, ".patchbuilder-" + Guid.NewGuid().ToString("N") + ".tmp");
                 Directory.CreateDirectory(work);
@@ -248,11 +248,11 @@ namespace UpdaterCore
                     archive = Path.Combine(work, Guid.NewGuid().ToString("N") + ".bin");
                     // Hash read the stream to its end, so it is rewound before copying.
                     check.Position = 0;
-                    using (var output2 = new FileStream(archive, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+                    using (var copy = new FileStream(archive, FileMode.CreateNew, FileAccess.Write, FileShare.None))
                     {
                         var buffer = new byte[1 << 20]; int read;
-                        while ((read = check.Read(buffer, 0, buffer.Length)) != 0) { token.ThrowIfCancellationRequested(); output2.Write(buffer, 0, read); }
-                        output2.Flush(true);
+                        while ((read = check.Read(buffer, 0, buffer.Length)) != 0) { token.ThrowIfCancellationRequested(); copy.Write(buffer, 0, read); }
+                        copy.Flush(true);
                     }
                     encoding = "identity";
                 }
