@@ -15,13 +15,13 @@ namespace UpdaterCore {
     /// </summary>
     public sealed class UpdateEngine {
         const int BufferSize = 128 * 1024;
-        const long MaxManifestBytes = 32L * 1024L * 1024L;
+        const long MaxManifestBytes = ManifestCodec.MaximumManifestBytes;
         /// <summary>
         /// Per-file limit 50 GiB; the combined limit below is 1 TiB.
         /// </summary>
-        const long MaxFileBytes = 50L * 1024L * 1024L * 1024L;
-        const long MaxTotalBytes = 1024L * 1024L * 1024L * 1024L;
-        const int MaxFiles = 100000;
+        const long MaxFileBytes = ManifestCodec.MaximumFileBytes;
+        const long MaxTotalBytes = ManifestCodec.MaximumTotalBytes;
+        const int MaxFiles = ManifestCodec.MaximumFiles;
         const int Attempts = 3;
         const int NetworkTimeoutMs = 30000;
 
